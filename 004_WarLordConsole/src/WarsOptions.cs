@@ -50,6 +50,12 @@ namespace WarLordConsole
 
         public programModes Mode { get { return mode; } }
 
+        /// <summary>
+        /// The first and second arguments that are not options: the image path, then the XML path.
+        /// </summary>
+        public string FirstArgument { get { return RemainingArguments[0]; } }
+        public string SecondArgument { get { return RemainingArguments[1]; } }
+
         [Option("Set mode to insert.", 'i', "insert")]
         public WhatToDoNext SetModeI()
         {
