@@ -68,7 +68,7 @@ namespace WarsLib
                         if (xtemp.HasAttribute("address"))
                             namePointer = Convert.ToUInt32(a.GetValue("address", xtemp.Attributes["address"].Value), 16);
                         if (xtemp.HasAttribute("text"))
-                            nameText = xtemp.Attributes["text"].Value;
+                            nameText = a.GetValue("name", xtemp.Attributes["text"].Value);
                         break;
                     case "fog":
                         if (xtemp.HasAttribute("enable"))
