@@ -49,9 +49,9 @@ namespace WarsLib_01
 			if (tileAddress == 0)
 				throw new Exception("The tile data source was unspecified. A header or tiles address is required.");
 
-			// The size is read at the unmasked tileAddress while Decompress uses the masked one.
-			// Both are passed to GBA.Compression.LZ77.
-			buff = new byte[GBA.Compression.LZ77.GetDecompressedSize(r.Rom,tileAddress)];
+			// The size and the data are both read at the masked tileAddress, an offset into the
+			// image.
+			buff = new byte[GBA.Compression.LZ77.GetDecompressedSize(r.Rom,tileAddress & 0x1FFFFFF)];
 			GBA.Compression.LZ77.Decompress(r.Rom, tileAddress & 0x1FFFFFF, buff, 0);
 
 			width = buff[0];
