@@ -6,7 +6,7 @@ namespace Tests
 {
     public class OptsTests
     {
-        class Target
+        public class Target
         {
             [Argument(false, "verbose")] public bool Verbose;
             [Argument(false, "q")] public bool Quiet;
@@ -17,12 +17,12 @@ namespace Tests
             [Argument(true, 1)] public string File;
         }
 
-        class Bare
+        public class Bare
         {
             [Argument(false, "out=")] public string Out;
         }
 
-        class Needs
+        public class Needs
         {
             [Argument(true, "must=")] public string Must;
         }
