@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml;
 using GBA;
 using GBA.Compression;
@@ -39,8 +40,9 @@ namespace Tests
             Assert.Contains("<row>0003 0004</row>", byAddress);
             Assert.Equal(byAddress.Replace("<awmap>", "<awmap address=\"08000100\">"), byHeader);
 
-            // The XML names the header, whose tile pointer then follows the tiles.
-            Read(byHeader.Replace("00AA", "sea").Replace("<meta>", "<alias key=\"sea\" value=\"00AA\" /><meta>"))
+            // The XML names the header, whose tile pointer then follows the tiles; rows may follow
+            // each other with no space between them.
+            Read(Regex.Replace(byHeader, @">\s+<", "><").Replace("00AA", "sea").Replace("<meta>", "<alias key=\"sea\" value=\"00AA\" /><meta>"))
                 .WriteToROM(image, 0, 0x08003000, true);
             Assert.Equal(byHeader.Replace("08001000", "08003000"), Dump(new WarsMap(image, 0x08000100, 0)));
         }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 using GBA;
 using GBA.Compression;
@@ -70,6 +71,25 @@ namespace Tests
 
             Assert.Equal(Tool.Parts(Tool.Example("map.xml")).Skip(1), Tool.Parts(dump).Skip(1), XNode.EqualityComparer);
             Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(again));
+
+            // Comments in a header and in a team change nothing.
+            string commented = Tool.File("commented.xml"), third = Tool.Image("commented.gba");
+            File.WriteAllText(commented, File.ReadAllText(Tool.Example("map.xml")).Replace("<fog", "<!-- fog --><fog").Replace("<unit>", "<!-- unit --><unit>"));
+            Assert.Equal("", Tool.Run("-i", third, commented));
+            Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(third));
+        }
+
+        [Fact]
+        public void ObsoleteConstructorsKeepWhatTheyParse()
+        {
+            string dump = Tool.File("obsolete.xml"), refDump = Tool.File("obsolete-ref.xml");
+#pragma warning disable 612
+            new WarsMap(Tool.Example("map.xml"), new WarsOptions()).DumpToXML(new XmlTextWriter(dump, null));
+            new WarsMap(new ROM(Tool.Image("obsolete.gba")), new WarsOptions { RefFileName = Tool.Example("ref.xml") }).DumpToXML(new XmlTextWriter(refDump, null));
+#pragma warning restore 612
+
+            Assert.Equal(Tool.Parts(Tool.Example("map.xml")).Skip(1), Tool.Parts(dump).Skip(1), XNode.EqualityComparer);
+            Assert.Equal(Tool.Example("ref.xml"), Tool.Parts(refDump)[0].Attribute("file").Value);
         }
 
         [Fact]
@@ -126,12 +146,14 @@ namespace Tests
         public void DumpWithRefWritesAliasKeysAndTemplateBasesThatInsertBack()
         {
             string image = Tool.Image("ref.gba"), dump = Tool.File("ref.xml"), again = Tool.Image("ref-again.gba");
+            string refs = Tool.File("commented-ref.xml");
+            File.WriteAllText(refs, File.ReadAllText(Tool.Example("ref.xml")).Replace("<templates>", "<templates><!-- by type -->"));
             Tool.Run("-i", image, Tool.Example("map.xml"));
 
-            Tool.Run("-d", "--map=08010000", "--ref=" + Tool.Example("ref.xml"), image, dump);
+            Tool.Run("-d", "--map=08010000", "--ref=" + refs, image, dump);
 
             XElement[] parts = Tool.Parts(dump);
-            Assert.Equal(Tool.Example("ref.xml"), parts[0].Attribute("file").Value);
+            Assert.Equal(refs, parts[0].Attribute("file").Value);
             Assert.Equal("example", parts[2].Elements().First().Attribute("text").Value);
             Assert.Equal(new[] { "1 soldier:ypos=1", "1 cannon:xpos=1,ypos=2", "2 soldier:xpos=3,hp=7,ai=hold" }, Units(parts[4]));
 
@@ -170,10 +192,13 @@ namespace Tests
         [Fact]
         public void CompressAndFakeCompressEachDecompressBack()
         {
-            byte[] data = Enumerable.Range(0, 602).Select(i => (byte)(i % 2 == 1 ? 0 : i * i / 700 % 5)).ToArray();
+            // Noise barely shrinks: packed, it takes more than ten thousand bytes.
+            byte[] noise = new byte[10002];
+            new System.Random(1).NextBytes(noise);
+            foreach (byte[] data in new[] { Enumerable.Range(0, 602).Select(i => (byte)(i % 2 == 1 ? 0 : i * i / 700 % 5)).ToArray(), noise })
             foreach (bool fake in new[] { false, true })
             {
-                byte[] packed = new byte[2000], unpacked = new byte[data.Length];
+                byte[] packed = new byte[data.Length * 2], unpacked = new byte[data.Length];
                 if (fake)
                     LZ77.FakeCompress(data, 0, packed, 8, data.Length);
                 else

@@ -49,8 +49,6 @@ namespace Tests
             }
             finally
             {
-                // A parse that fails leaves the current folder at the XML file's folder.
-                Directory.SetCurrentDirectory(AppContext.BaseDirectory);
                 Console.SetOut(console);
             }
             return output.ToString();

@@ -89,7 +89,9 @@ namespace GBA.Compression
 		public static int Compress(byte[] source, uint sPos, byte[] dest, uint dPos, int size, uint compression) {
 			uint[] uncomparr = new uint[16];
 			int ret, n, tmp = 0;
-			byte[] buffer = new byte[10000];
+			// Room for the worst case: the header, every byte a literal with a flag byte per eight,
+			// and the padding.
+			byte[] buffer = new byte[size + size / 8 + 9];
 			int tonext = 0;
 			int a;
 			uint pos = 0;

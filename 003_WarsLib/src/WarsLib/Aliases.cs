@@ -92,10 +92,9 @@ namespace WarsLib
 			settings.ValidationType = ValidationType.Schema;
 			settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
 			settings.ValidationEventHandler += new ValidationEventHandler(ValidationEventHandler);
-			XmlReader r = XmlReader.Create(fileName, settings);
-
 			XmlDocument doc = new XmlDocument();
-			doc.Load(r);
+			using (XmlReader r = XmlReader.Create(fileName, settings))
+				doc.Load(r);
 
 			// change to the file's directory
 			int slashPos = fileName.LastIndexOf('/');
@@ -110,11 +109,14 @@ namespace WarsLib
 
 			// read in aliases from the XML document
 			XmlNodeList targets = doc.GetElementsByTagName("aliases");
-			foreach (XmlNode target in targets) {
-				LoadFromNode(target);
+			try {
+				foreach (XmlNode target in targets) {
+					LoadFromNode(target);
+				}
+			} finally {
+				// Restores the caller's working directory, also when an alias is refused.
+				Directory.SetCurrentDirectory(curr);
 			}
-			// Restores the caller's working directory.
-			Directory.SetCurrentDirectory(curr);
 		}
 	}
 }

@@ -236,7 +236,9 @@ namespace WarsLib
 					team = new WarsUnitTeam(Convert.ToByte(a.GetValue("team", t.Attributes["id"].Value)));
 					Teams.Add(team);
 					foreach (XmlNode unitNode in t.ChildNodes) {
-						XmlElement unitElem = (XmlElement) unitNode;
+						XmlElement unitElem = unitNode as XmlElement;
+						if (unitElem == null)
+							continue;
 						if (unitElem.HasAttribute("base")) {
 							// A "base" template supplies every field first; child elements then
 							// override only the fields they name.

@@ -55,11 +55,10 @@ namespace WarsLib
             address = Convert.ToUInt32(a.GetValue("address",node.Attributes["address"].Value), 16);
             XmlElement xtemp;
             
-            // Each child is cast to XmlElement, so a comment or whitespace node under the header
-            // makes the cast throw.
+            // A comment under the header is no XmlElement; its name matches no case below.
             foreach (XmlNode n in node.ChildNodes)
             {
-                xtemp = (XmlElement)n;
+                xtemp = n as XmlElement;
                 switch (n.Name)
                 {
                     case "name":
@@ -171,7 +170,7 @@ namespace WarsLib
         
         // public methods
         [Obsolete]
-        public WarsMap(string fileName, WarsOptions o)
+        public WarsMap(string fileName, WarsOptions o) : this()
         {
             options = o;
             aliases = new Aliases();
@@ -257,10 +256,9 @@ namespace WarsLib
             schemaSettings.ValidationType = ValidationType.Schema;
             schemaSettings.ValidationFlags = schemaSettings.ValidationFlags;
             
-            XmlReader xr = XmlReader.Create(fileName, schemaSettings);
-            
             XmlDocument d = new XmlDocument();
-            d.Load(xr);
+            using (XmlReader xr = XmlReader.Create(fileName, schemaSettings))
+                d.Load(xr);
 
             // Takes the later of the last '/' and the last '\' so both separator styles work. A
             // name with no directory part leaves the current directory alone.
@@ -274,44 +272,50 @@ namespace WarsLib
             {
                 path = fileName.Substring(0, n);
                 // Relative ref and schema paths in this file resolve against the file's own
-                // folder. The original directory is restored after the loop.
+                // folder. The original directory is restored after the loop, even when it throws.
                 Directory.SetCurrentDirectory(path);
             }
 
             XmlElement root = d.DocumentElement;
 
-            foreach (XmlNode child in root.ChildNodes)
+            try
             {
-                switch (child.Name)
+                foreach (XmlNode child in root.ChildNodes)
                 {
-                    case "ref":
-                        // Referenced files are parsed recursively before the entries that follow
-                        // them, so aliases and templates from a ref are already loaded for later
-                        // siblings.
-                        ParseXML((string)child.Attributes["file"].Value, true);
-                        break;
-                    case "header":
-                        LoadHeader(child, aliases);
-                        break;
-                    case "aliases":
-                        // Aliases apply only to elements that come after the aliases element,
-                        // because each node is resolved while it is read.
-                        aliases.LoadFromNode(child);
-                        break;
-                    case "templates":
-                        templates.LoadFromNode(child, aliases);
-                        break;
-                    case "tileMap":
-                        LoadTileMap(child, aliases);
-                        break;
-                    case "unitList":
-                        LoadUnitList(child, aliases);
-                        break;
-                    default:
-                        continue;
+                    switch (child.Name)
+                    {
+                        case "ref":
+                            // Referenced files are parsed recursively before the entries that follow
+                            // them, so aliases and templates from a ref are already loaded for later
+                            // siblings.
+                            ParseXML((string)child.Attributes["file"].Value, true);
+                            break;
+                        case "header":
+                            LoadHeader(child, aliases);
+                            break;
+                        case "aliases":
+                            // Aliases apply only to elements that come after the aliases element,
+                            // because each node is resolved while it is read.
+                            aliases.LoadFromNode(child);
+                            break;
+                        case "templates":
+                            templates.LoadFromNode(child, aliases);
+                            break;
+                        case "tileMap":
+                            LoadTileMap(child, aliases);
+                            break;
+                        case "unitList":
+                            LoadUnitList(child, aliases);
+                            break;
+                        default:
+                            continue;
+                    }
                 }
             }
-            Directory.SetCurrentDirectory(currentPath);
+            finally
+            {
+                Directory.SetCurrentDirectory(currentPath);
+            }
         }
 
         public WarsMap(ROM rom)
@@ -326,7 +330,7 @@ namespace WarsLib
         }
 
         [Obsolete]
-        public WarsMap(ROM rom, WarsOptions o)
+        public WarsMap(ROM rom, WarsOptions o) : this(rom)
         {
             options = o;
             r = rom;
@@ -341,6 +345,11 @@ namespace WarsLib
             if (options.RefFileName != "")
                 ParseXML(options.RefFileName, true);
 
+            // Only the offset part is compared against the image length, so a pointer with or
+            // without the 0x8000000 bit passes the same test.
+            if ((options.HeaderAddress & 0x1FFFFFF) > r.Length)
+                throw new Exception(String.Format("Header Address specified ({0:X8}) larger than file size ({1:X8}).", options.HeaderAddress & 0x1FFFFFF, r.Length));
+
             // If is the only one specified, we can find the tile data via the header pointer
             if (options.TileMapAddress == 0 && options.HeaderAddress != 0)
                 options.TileMapAddress = r.ReadU32(options.HeaderAddress + 24);
@@ -348,11 +357,6 @@ namespace WarsLib
             // we can also find the unit list this way.
             if (options.UnitListAddress == 0 && options.HeaderAddress != 0)
                 options.UnitListAddress = r.ReadU32(options.HeaderAddress + 32);
-            
-            // Only the offset part is compared against the image length, so a pointer with or
-            // without the 0x8000000 bit passes the same test.
-            if ((options.HeaderAddress & 0x1FFFFFF) > r.Length)
-                throw new Exception(String.Format("Header Address specified ({0:X8}) larger than file size ({1:X8}).", options.HeaderAddress & 0x1FFFFFF, r.Length));
             
             if ((options.TileMapAddress & 0x1FFFFFF) > r.Length)
                 throw new Exception(String.Format("Tile Address specified ({0:X8}) larger than file size ({1:X8}).", options.TileMapAddress & 0x1FFFFFF, r.Length));
@@ -712,10 +716,11 @@ namespace WarsLib
 
             foreach (XmlNode n in node.ChildNodes)
             {
+                if (!(n is XmlElement))
+                    continue;
                 w = new WarsUnit();
                 w.LoadFromNode(n, a);
-                // A repeated template name makes SortedDictionary.Add throw. Non-element children
-                // would also fail here because they have no name attribute.
+                // A repeated template name makes SortedDictionary.Add throw.
                 templates.Add((string)n.Attributes["name"].Value, w);
             }
         }

@@ -103,9 +103,11 @@ namespace WarsLib_01
 												// The file alias is parsed recursively into the same
 												// dictionary before this element's own key and value
 												// are added.
-												XmlTextReader aliasReader = new XmlTextReader(r.Value);
-												aliasReader.XmlResolver = null;
-												ParseXML(aliasReader);
+												using (XmlTextReader aliasReader = new XmlTextReader(r.Value))
+												{
+													aliasReader.XmlResolver = null;
+													ParseXML(aliasReader);
+												}
 												break;
 											case "key":
 												key = r.Value;
@@ -172,7 +174,7 @@ namespace WarsLib_01
                                 map_data = new UInt16[height, width];
                                 break; //case "tiles"
                             case "row":
-                                s = r.ReadElementString().Split(' ');
+                                s = r.ReadString().Split(' ');
 
                                 if (s.Length != width)
                                     throw new Exception(String.Format("Unexpected number of tiles in row at line {0} (expected: {1})", r.LineNumber, width));
