@@ -173,7 +173,6 @@ namespace WarsLib
         public WarsMap(string fileName, WarsOptions o) : this()
         {
             options = o;
-            aliases = new Aliases();
             tiles = new WarsTileMap();
             units = new WarsUnitList();
             ParseXML(fileName, false);
@@ -333,8 +332,6 @@ namespace WarsLib
         public WarsMap(ROM rom, WarsOptions o) : this(rom)
         {
             options = o;
-            r = rom;
-            aliases = new Aliases();
             tiles = new WarsTileMap();
             units = new WarsUnitList();
 
