@@ -223,8 +223,7 @@ namespace ObjectAdapter.AttributeComOpts {
 			}			
 		}
 		private static IFormattable getIFormattable(Option option) {
-			IFormattable result = null;
-			return result;
+			return null;
 		}
 		private static int getInt(Option option) {
 			int result;

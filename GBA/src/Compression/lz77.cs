@@ -97,7 +97,6 @@ namespace GBA.Compression
 			uint pos = 0;
 			uint key = 1, best = 2;
 			uint len;
-			tmp = 0;
 			int cnt = -1;
 			int gg = 0;
 			

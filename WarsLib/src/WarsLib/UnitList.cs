@@ -102,7 +102,6 @@ namespace WarsLib
 		public void DumpToXML(XmlTextWriter w, Aliases a, WarsUnitTemplates templates) {
 			string template = "";
 			WarsUnit templateUnit = null;
-			templateUnit = null;
 			w.WriteStartElement("unit");
 			if (template != "") {
 				w.WriteAttributeString("base", template);

@@ -253,7 +253,6 @@ namespace WarsLib
             // time of this call, before that directory is changed below.
             schemaSettings.Schemas.Add("urn:awmaps-schema","awmap.xsd");
             schemaSettings.ValidationType = ValidationType.Schema;
-            schemaSettings.ValidationFlags = schemaSettings.ValidationFlags;
             
             XmlDocument d = new XmlDocument();
             using (XmlReader xr = XmlReader.Create(fileName, schemaSettings))
@@ -287,7 +286,7 @@ namespace WarsLib
                             // Referenced files are parsed recursively before the entries that follow
                             // them, so aliases and templates from a ref are already loaded for later
                             // siblings.
-                            ParseXML((string)child.Attributes["file"].Value, true);
+                            ParseXML(child.Attributes["file"].Value, true);
                             break;
                         case "header":
                             LoadHeader(child, aliases);
@@ -718,7 +717,7 @@ namespace WarsLib
                 w = new WarsUnit();
                 w.LoadFromNode(n, a);
                 // A repeated template name makes SortedDictionary.Add throw.
-                templates.Add((string)n.Attributes["name"].Value, w);
+                templates.Add(n.Attributes["name"].Value, w);
             }
         }
     }

@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using System.Collections.Generic;
 using GBA;
 using GBA.Compression;
-using WarsLib_01;
 
 namespace WarsLib_01
 {
@@ -138,7 +137,7 @@ namespace WarsLib_01
                                             // if we have the XML name of the address for the header...
                                             // change the address to the aliased address
                                             if (aliases.ContainsKey(r.Value))
-                                                xmlHeaderAddress = Convert.ToUInt32((string)aliases[r.Value], 16);
+                                                xmlHeaderAddress = Convert.ToUInt32(aliases[r.Value], 16);
                                             else
                                                 xmlHeaderAddress = Convert.ToUInt32(r.Value, 16);
                                             break;
@@ -154,7 +153,7 @@ namespace WarsLib_01
                                             // if we have the XML name of the address for the tiles...
                                             // change the address to the aliased address
                                             if (aliases.ContainsKey(r.Value))
-                                                xmlTileAddress = Convert.ToUInt32((string)aliases[r.Value],16);
+                                                xmlTileAddress = Convert.ToUInt32(aliases[r.Value],16);
                                             else
                                                 xmlTileAddress = Convert.ToUInt32(r.Value, 16);
                                             break;
@@ -185,7 +184,7 @@ namespace WarsLib_01
 								for (c = 0; c < width; c++)
 								{
 									if (aliases.ContainsKey(s[c]))
-										map_data[row, c] = Convert.ToUInt16((string)aliases[s[c]], 16);
+										map_data[row, c] = Convert.ToUInt16(aliases[s[c]], 16);
 									else
 										map_data[row, c] = Convert.ToUInt16(s[c], 16);
 								}
