@@ -88,24 +88,24 @@ namespace GBA.Compression
 		/// </summary>
 		public static int Compress(byte[] source, uint sPos, byte[] dest, uint dPos, int size, uint compression) {
 			uint[] uncomparr = new uint[16];
-			int ret, n, tmp = 0;
+			int ret, n, bufferPos = 0;
 			// Room for the worst case: the header, every byte a literal with a flag byte per eight,
 			// and the padding.
 			byte[] buffer = new byte[size + size / 8 + 9];
 			int tonext = 0;
 			int a;
 			uint pos = 0;
-			uint key = 1, best = 2;
+			uint bestDisp = 1, best = 2;
 			uint len;
 			int cnt = -1;
-			int gg = 0;
+			int flags = 0;
 			
 			//writing header
 			buffer[0] = 16;
 			buffer[1] = (byte)((size & 0x0000FF) >> 0);
 			buffer[2] = (byte)((size & 0x00FF00) >> 8);
 			buffer[3] = (byte)((size & 0xFF0000) >> 16);
-			tmp = 4;
+			bufferPos = 4;
 			// The first compression+1 bytes are always stored as literals so that the
 			// back-reference search has history to match against.
 			while (tonext <= compression){
@@ -142,7 +142,7 @@ namespace GBA.Compression
 					}
 					if (len > best){
 						best = len;
-						key = disp_min;
+						bestDisp = disp_min;
 						if ((best + pos + 1) > size) {
 							ret = cnt + 2;
 						}
@@ -155,13 +155,13 @@ namespace GBA.Compression
 				
 				cnt++;
 				if (best < 3) {
-					gg <<= 1;
+					flags <<= 1;
 					uncomparr[2 * cnt] = source[sPos + pos];
 					pos++; disp++;
 				}else{
-					gg = (gg << 1) + 1;
+					flags = (flags << 1) + 1;
 					uncomparr[2 * cnt] = best - 3;
-					uncomparr[2 * cnt + 1] = key;
+					uncomparr[2 * cnt + 1] = bestDisp;
 					pos += best; disp += best;
 				}
 				// Distances are held to 4095 to fit the 12-bit field.
@@ -171,15 +171,15 @@ namespace GBA.Compression
 					if (ret <= 0)	tonext =7;
 					else tonext = ret-1;
 					
-					buffer[tmp] = (byte)gg;
+					buffer[bufferPos] = (byte)flags;
 					if (ret > 0) {
 						// In the last, short group, the flags are shifted up so the entries that
 						// were used sit in the top bits.
-						buffer[tmp] = (byte)(buffer[tmp] << (8 - ret));
+						buffer[bufferPos] = (byte)(buffer[bufferPos] << (8 - ret));
 					}
-					tmp++;
+					bufferPos++;
 					for(int c = 0; c <= tonext; c++){
-						if((gg & (1 << (tonext-c)))!=0){
+						if((flags & (1 << (tonext-c)))!=0){
 							uint temp = uncomparr[2 * c + 1] & 0x000000FF;
 							temp <<= 4;
 							temp += uncomparr[2 * c];
@@ -189,12 +189,12 @@ namespace GBA.Compression
 							temp += temp2;
 							// The stored halfword is the length nibble and the distance-1 nibble
 							// together; the low byte of the distance follows.
-							buffer[tmp + 1] = (byte)((temp & 0x0000FF00) >> 8);
-							buffer[tmp] = (byte)(temp & 0x000000FF);
-							tmp += 2;
+							buffer[bufferPos + 1] = (byte)((temp & 0x0000FF00) >> 8);
+							buffer[bufferPos] = (byte)(temp & 0x000000FF);
+							bufferPos += 2;
 						} else {
-							buffer[tmp] = (byte)uncomparr[2 * c];
-							tmp++;
+							buffer[bufferPos] = (byte)uncomparr[2 * c];
+							bufferPos++;
 						}
 					}
 					cnt = -1;
@@ -202,15 +202,15 @@ namespace GBA.Compression
 				
 			}
 			
-			buffer[tmp] = 0;
-			if ((tmp & 3) != 0) {
-				for (int d = 1; d <= (4 - (tmp & 3)); d++) {
-					buffer[tmp + d] = 0;
+			buffer[bufferPos] = 0;
+			if ((bufferPos & 3) != 0) {
+				for (int d = 1; d <= (4 - (bufferPos & 3)); d++) {
+					buffer[bufferPos + d] = 0;
 				}
-				tmp = tmp + (4 - (tmp&3));
+				bufferPos = bufferPos + (4 - (bufferPos&3));
 			}
 			
-			Array.Resize(ref buffer, tmp);
+			Array.Resize(ref buffer, bufferPos);
 			buffer.CopyTo(dest, dPos);
 			
 			

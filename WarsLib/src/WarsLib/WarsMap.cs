@@ -53,33 +53,33 @@ namespace WarsLib
             // Every numeric attribute is first resolved through the aliases and then parsed as
             // hex. A missing "address" attribute on the header throws.
             address = Convert.ToUInt32(a.GetValue("address",node.Attributes["address"].Value), 16);
-            XmlElement xtemp;
+            XmlElement element;
             
             // A comment under the header is no XmlElement; its name matches no case below.
             foreach (XmlNode n in node.ChildNodes)
             {
-                xtemp = n as XmlElement;
+                element = n as XmlElement;
                 switch (n.Name)
                 {
                     case "name":
-                        if (xtemp.HasAttribute("index"))
-                            nameIndex = Convert.ToUInt16(a.GetValue("index", xtemp.Attributes["index"].Value), 16);
-                        if (xtemp.HasAttribute("address"))
-                            namePointer = Convert.ToUInt32(a.GetValue("address", xtemp.Attributes["address"].Value), 16);
-                        if (xtemp.HasAttribute("text"))
-                            nameText = a.GetValue("name", xtemp.Attributes["text"].Value);
+                        if (element.HasAttribute("index"))
+                            nameIndex = Convert.ToUInt16(a.GetValue("index", element.Attributes["index"].Value), 16);
+                        if (element.HasAttribute("address"))
+                            namePointer = Convert.ToUInt32(a.GetValue("address", element.Attributes["address"].Value), 16);
+                        if (element.HasAttribute("text"))
+                            nameText = a.GetValue("name", element.Attributes["text"].Value);
                         break;
                     case "fog":
-                        if (xtemp.HasAttribute("enable"))
-                            fog = (xtemp.Attributes["enable"].Value == "true" || xtemp.Attributes["enable"].Value == "1") ? true : false;
+                        if (element.HasAttribute("enable"))
+                            fog = (element.Attributes["enable"].Value == "true" || element.Attributes["enable"].Value == "1") ? true : false;
                         break;
                     case "tileMap":
-                        if (xtemp.HasAttribute("address"))
-                            tileMap = Convert.ToUInt32(a.GetValue("address", xtemp.Attributes["address"].Value), 16);
+                        if (element.HasAttribute("address"))
+                            tileMap = Convert.ToUInt32(a.GetValue("address", element.Attributes["address"].Value), 16);
                         break;
                     case "unitList":
-                        if (xtemp.HasAttribute("address"))
-                            unitList = Convert.ToUInt32(a.GetValue("address", xtemp.Attributes["address"].Value), 16);
+                        if (element.HasAttribute("address"))
+                            unitList = Convert.ToUInt32(a.GetValue("address", element.Attributes["address"].Value), 16);
                         break;
                 } //switch on name of child nodes of header node
             } //foreach child node in header node
@@ -513,7 +513,7 @@ namespace WarsLib
 
             mapData = new UInt16[height, width];
 
-            int texture_index = 0;
+            int row = 0;
             foreach (XmlNode n in node.ChildNodes)
             {
                 if (n.Name == "row")
@@ -528,8 +528,8 @@ namespace WarsLib
                         throw new Exception(String.Format("Unexpected number of tiles in row (expecting {1})\n:{0}", n.InnerText, width));
 
                     for (int i = 0; i < width; i++)
-                        mapData[texture_index, i] = Convert.ToUInt16(a.GetValue("row", s[i]), 16);
-                    texture_index++;
+                        mapData[row, i] = Convert.ToUInt16(a.GetValue("row", s[i]), 16);
+                    row++;
                 } //if name == row
             } // foreach child node in node
         } //LoadFromNode()
@@ -708,16 +708,16 @@ namespace WarsLib
 
         public void LoadFromNode(XmlNode node, Aliases a)
         {
-            WarsUnit w;
+            WarsUnit unit;
 
             foreach (XmlNode n in node.ChildNodes)
             {
                 if (!(n is XmlElement))
                     continue;
-                w = new WarsUnit();
-                w.LoadFromNode(n, a);
+                unit = new WarsUnit();
+                unit.LoadFromNode(n, a);
                 // A repeated template name makes SortedDictionary.Add throw.
-                templates.Add(n.Attributes["name"].Value, w);
+                templates.Add(n.Attributes["name"].Value, unit);
             }
         }
     }
